@@ -1,0 +1,149 @@
+using NetFIELDRemoteProxy.Models;
+using System;
+using System.Linq;
+using System.Text;
+
+namespace NetFIELDRemoteProxy.Classes
+{
+    /// <summary>
+    /// Shares one ResultMessage across every call, so a message set by an earlier failure stays in
+    /// place when a later call ends Ok.
+    /// </summary>
+    public static class OpenVPNConfigFileHandler
+    {
+        private static ResultMessage resultMessage = new ResultMessage();
+
+        // OpenVPN Client configruation file parameters
+        private const string paramRemote = "remote";
+        private const string paramCipher = "cipher";
+        private const string paramDisablePasswordCache = "auth-nocache";
+        private const string paramProtocol = "proto";
+        private const string paramDevice = "dev";
+        private const string paramSecretPath = "secret";
+        private const string paramInterface = "ifconfig";
+        private const string paramRoute = "route";
+
+        public static ResultMessage CreateLocalConfigFiles(Device device, NetFieldUser netFieldUser)
+        {
+            // Checked before the path so a device without server settings fails even when a folder
+            // is selected.
+            if (device.RemoteCredentials.OpenVPNServer == null)
+            {
+                resultMessage.resultCode = ResultCode.Error;
+                resultMessage.message = "No OpenVPN configuration received from device. Make sure you are using netFIELD OS version >= 2.2 on this device";
+                return resultMessage;
+            }
+            if(netFieldUser.OpenVPNConfigPath.Length > 0)
+            {
+                string tmp = $"{paramRemote} 127.0.0.1 {device.OpenVPNClient.LocalPort}{Environment.NewLine}";
+                tmp += $"{paramCipher} {device.RemoteCredentials.OpenVPNServer.Cipher}{Environment.NewLine}";
+                tmp += $"{paramProtocol} {device.OpenVPNClient.Protocol}{Environment.NewLine}";
+                tmp += $"{paramDisablePasswordCache}{Environment.NewLine}";
+                tmp += $"{paramDevice} {device.OpenVPNClient.Device}{Environment.NewLine}";
+                tmp += $"{paramInterface} {device.RemoteCredentials.OpenVPNServer.IfConfig.ClientIP} {device.RemoteCredentials.OpenVPNServer.IfConfig.ServerIP}{Environment.NewLine}";
+                // Backslashes are doubled because OpenVPN reads them as escapes; C:\vpn with key k
+                // gives secret C:\\vpn\\k.
+                tmp += $"{paramSecretPath} {netFieldUser.OpenVPNConfigPath.Replace("\\", "\\\\")}\\\\{netFieldUser.OpenVPNKeyFile}{Environment.NewLine}";
+                // One route line per entry; an empty Routes list writes none.
+                foreach (Route route in device.OpenVPNClient.Routes)
+                {
+                    tmp += $"{paramRoute} {route.Network} {route.Mask} {route.Gateway}{Environment.NewLine}";
+                }
+                
+                //create OpenVPN config file
+                if (WriteConfigFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNConfigFile, tmp))
+                {
+                    //create secret file
+                    if(WriteKeyFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNKeyFile, EncodeDeviceKey(device.RemoteCredentials.OpenVPNServer.Secret)))
+                    {
+                        // Ok is set only when both files were written; a failed key write leaves
+                        // the config file on disk.
+                        resultMessage.resultCode = Models.ResultCode.Ok;
+                    }
+                }
+                return resultMessage;
+            }
+            resultMessage.resultCode = ResultCode.Error;
+            resultMessage.message = "No OpenVPN configuration path selected";
+            return resultMessage;
+        }
+
+        /// <summary>
+        /// The secret arrives as Base64 and is written as its UTF-8 text; invalid Base64 throws
+        /// FormatException to the caller.
+        /// </summary>
+        private static string EncodeDeviceKey(string keyBase64 )
+        {
+            byte[] newBytes = Convert.FromBase64String(keyBase64);
+            return Encoding.UTF8.GetString(newBytes);
+        }
+
+        private static bool WriteConfigFile(string path, string file, string config)
+        {
+            try
+            {
+                // Only IOException is caught, so access or path errors still propagate.
+                System.IO.File.WriteAllText(path + "\\" + file, config);
+                return true;
+            }
+            catch(System.IO.IOException)
+            {
+                resultMessage.resultCode = ResultCode.Error;
+                resultMessage.message = "OpenVPN config file could not be saved.";
+                return false;
+            }
+        }
+
+        private static bool WriteKeyFile(string path, string file, string key)
+        {
+            // An empty decoded key is rejected without writing the file.
+            if (key.Length > 0)
+            {
+                try
+                {
+                    System.IO.File.WriteAllText(path + "\\" + file, key);
+                    return true;
+                }
+                catch (System.IO.IOException)
+                {
+                    resultMessage.resultCode = ResultCode.Error;
+                    resultMessage.message = "OpenVPN key file could not be saved.";
+                    return false;
+                }
+            }
+            resultMessage.resultCode = ResultCode.Error;
+            resultMessage.message = "Invalid OpenVPN key";
+            return false;
+        }
+
+        /// <summary>
+        /// Delete the OpenVPN configuration files
+        /// </summary>
+        public static ResultMessage DeleteOpenVPNFiles(NetFieldUser netFieldUser)
+        {
+            // Uses its own ResultMessage, unlike the create path.
+            ResultMessage result = new ResultMessage();
+
+            try
+            {
+                // Missing files are skipped, so deleting twice still returns Ok.
+                if(System.IO.File.Exists(netFieldUser.OpenVPNConfigPath + "\\" + netFieldUser.OpenVPNConfigFile)){
+                    System.IO.File.Delete(netFieldUser.OpenVPNConfigPath + "\\" + netFieldUser.OpenVPNConfigFile);
+                }
+                if(System.IO.File.Exists(netFieldUser.OpenVPNConfigPath + "\\" + netFieldUser.OpenVPNKeyFile))
+                {
+                    System.IO.File.Delete(netFieldUser.OpenVPNConfigPath + "\\" + netFieldUser.OpenVPNKeyFile);
+                }
+                result.resultCode = ResultCode.Ok;
+                return result;
+            }
+            catch(System.IO.IOException)
+            {
+                result.resultCode = ResultCode.Error;
+                result.message = "OpenVPN configuration files could not deleted.";
+                return result;
+            }
+        }
+
+    }
+}
