@@ -865,7 +865,7 @@ namespace NetFIELDRemoteProxy
                         // from the cloud state.
                         SelectedDevice.RemoteSettings.Services.Add(serviceConfiguration.RemoteService);
 
-                        Result result = await WebApi.UpdateDevice(SelectedDevice);
+                        Device result = await WebApi.UpdateDevice(SelectedDevice);
                         if (result == null)
                         {
                             MessageBox.Show("Something went wrong", "Save shared service list", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -918,7 +918,7 @@ namespace NetFIELDRemoteProxy
                         {
                             SelectedDevice.RemoteSettings.Services[selectedIndex] = serviceConfiguration.RemoteService;
 
-                            Result result = await WebApi.UpdateDevice(SelectedDevice);
+                            Device result = await WebApi.UpdateDevice(SelectedDevice);
                             if (result == null)
                             {
                                 MessageBox.Show("Something went wrong", "Save shared service list", MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -979,7 +979,7 @@ namespace NetFIELDRemoteProxy
                 {
                     SelectedDevice.RemoteSettings.Services.Remove(SelectedDevice.RemoteSettings.Services[i]);
 
-                    Result result = await WebApi.UpdateDevice(SelectedDevice);
+                    Device result = await WebApi.UpdateDevice(SelectedDevice);
                     if (result == null)
                     {
                         MessageBox.Show("Something went wrong", "Save shared service list", MessageBoxButton.OK, MessageBoxImage.Warning);
