@@ -1500,9 +1500,7 @@ namespace NetFIELDRemoteProxy
             {
                 devList[count] = await UpdateRemoteState(devList[count]);
                 devList[count].OpenVPNClient = await WebApi.GetOpenVpnConfigByDeviceId(devList[count].Id);
-                // Integer division: with 3 devices each step adds 33, so the bar ends at 99. With
-                // more than 100 devices the bar stays at 0.
-                loadDeviceListProgress.LoadDeviceListProgressBar.Value = 100 / devList.Count * (count + 1);
+                loadDeviceListProgress.LoadDeviceListProgressBar.Value = 100.0 * (count + 1) / devList.Count;
                 // A device with remote access disabled has its cloud OpenVPN config deleted. The
                 // client just fetched stays on the local object.
                 if (devList[count].RemoteState.Status.Equals("disabled") && devList[count].OpenVPNClient != null)
