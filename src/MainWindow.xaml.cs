@@ -902,7 +902,9 @@ namespace NetFIELDRemoteProxy
 
             if (index != -1)
             {
-                int selectedIndex = SelectedDevice.RemoteSettings.Services.FindIndex(x => x.EdgePort == ushort.Parse(gridRemoteService.EdgePort));
+                // An edge port of 0 is shown as an empty cell, which TryParse turns back into 0.
+                ushort.TryParse(gridRemoteService.EdgePort, out ushort selectedEdgePort);
+                int selectedIndex = SelectedDevice.RemoteSettings.Services.FindIndex(x => x.EdgePort == selectedEdgePort);
                 RemoteServiceConfiguration serviceConfiguration = new RemoteServiceConfiguration(SelectedDevice.RemoteSettings.Services[selectedIndex], true);
                 serviceConfiguration.ShowDialog();
 
@@ -1408,8 +1410,8 @@ namespace NetFIELDRemoteProxy
                         }
                     case OpenVpnConfig.UnChanged:
                         {
-                            textBoxOpenVPNClientIP.Text = SelectedDevice.RemoteCredentials.OpenVPNServer.IfConfig.ClientIP;
-                            textBoxOpenVPNServerIP.Text = SelectedDevice.RemoteCredentials.OpenVPNServer.IfConfig.ServerIP;
+                            textBoxOpenVPNClientIP.Text = SelectedDevice.RemoteCredentials.OpenVPNServer?.IfConfig.ClientIP;
+                            textBoxOpenVPNServerIP.Text = SelectedDevice.RemoteCredentials.OpenVPNServer?.IfConfig.ServerIP;
                             dataGridOpenVPNRoutes.ItemsSource = SelectedDevice.OpenVPNClient.Routes;
                             dataGridOpenVPNRoutes.SelectedIndex = 0;
 

@@ -6,8 +6,7 @@ using System.Text;
 namespace NetFIELDRemoteProxy.Classes
 {
     /// <summary>
-    /// Shares one ResultMessage across every call, so a message set by an earlier failure stays in
-    /// place when a later call ends Ok.
+    /// Each create call starts a new ResultMessage, which the file writers below fill in.
     /// </summary>
     public static class OpenVPNConfigFileHandler
     {
@@ -25,6 +24,7 @@ namespace NetFIELDRemoteProxy.Classes
 
         public static ResultMessage CreateLocalConfigFiles(Device device, NetFieldUser netFieldUser)
         {
+            resultMessage = new ResultMessage();
             // Checked before the path so a device without server settings fails even when a folder
             // is selected.
             if (device.RemoteCredentials.OpenVPNServer == null)
@@ -121,7 +121,7 @@ namespace NetFIELDRemoteProxy.Classes
         /// </summary>
         public static ResultMessage DeleteOpenVPNFiles(NetFieldUser netFieldUser)
         {
-            // Uses its own ResultMessage, unlike the create path.
+            // Uses a local ResultMessage; the create path keeps its own in a field for the writers.
             ResultMessage result = new ResultMessage();
 
             try

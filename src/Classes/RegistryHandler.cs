@@ -45,7 +45,8 @@ namespace NetFIELDRemoteProxy.Classes
                 } else
                 {
                     // The plain model value is stored here unencrypted; the next load sends it
-                    // through DecryptPassword, whose fallback encrypts it.
+                    // through DecryptPassword, whose fallback encrypts it unless it reads as
+                    // Base64; the empty default loads back as an empty password.
                     key.SetValue(regPassword, netFieldUser.UserPassword);
                 }
                 
@@ -104,20 +105,24 @@ namespace NetFIELDRemoteProxy.Classes
         {
             //the assemblyname serves as entropy parameter
             byte[] entropy = System.Text.Encoding.ASCII.GetBytes(Assembly.GetExecutingAssembly().FullName);
-            // CurrentUser scope ties the data to this Windows user; ASCII turns non-ASCII
-            // characters into '?'.
-            return Convert.ToBase64String(ProtectedData.Protect( Encoding.ASCII.GetBytes(str), entropy, DataProtectionScope.CurrentUser));
+            // CurrentUser scope ties the data to this Windows user.
+            return Convert.ToBase64String(ProtectedData.Protect( Encoding.UTF8.GetBytes(str), entropy, DataProtectionScope.CurrentUser));
         }
 
         public static String DecryptPassword(string str)
         {
             try {
                 byte[] entropy = System.Text.Encoding.ASCII.GetBytes(Assembly.GetExecutingAssembly().FullName);
-                return Encoding.ASCII.GetString(
+                return Encoding.UTF8.GetString(
                     ProtectedData.Unprotect(
                         Convert.FromBase64String(str),
                         entropy,
                         DataProtectionScope.CurrentUser));
+            } catch (CryptographicException)
+            {
+                // Ciphertext that cannot be decrypted, e.g. after the assembly version used as
+                // entropy changed, gives no password and stays stored as it is.
+                return "";
             } catch
             {
                 using (RegistryKey key = Registry.CurrentUser.CreateSubKey(registryPrefix))

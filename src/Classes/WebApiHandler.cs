@@ -80,8 +80,8 @@ namespace NetFIELDRemoteProxy.Classes
                 {
                     var response = await restClient.SendAsync(requestMessage);
 
-                    // A non-success status returns false with no message. Only transport failures
-                    // reach the message box.
+                    // A non-success status returns false with no message. Only transport failures,
+                    // time-outs and malformed answers reach the message box.
                     if (response.IsSuccessStatusCode)
                     {
                         var responseContentRaw = await response.Content.ReadAsStringAsync();
@@ -97,7 +97,7 @@ namespace NetFIELDRemoteProxy.Classes
                     }
 
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("The authentication to netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -163,7 +163,7 @@ namespace NetFIELDRemoteProxy.Classes
                     }
 
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the organization list from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return userOrganisations;
@@ -218,7 +218,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the device list from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return netFieldDevices;
@@ -264,7 +264,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading of the device id " + deviceId + " from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return device;
@@ -315,7 +315,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Update of the shared service list in the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -360,7 +360,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the remote access credentials from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return remoteCredentials;
@@ -405,7 +405,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the remote state of device " + deviceId + " from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return remoteState;
@@ -460,7 +460,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return null;
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the OpenVPN client configuration from the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -520,7 +520,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return customField;
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("An update of the OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return customField;
@@ -570,7 +570,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Creating an OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -609,7 +609,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return response.IsSuccessStatusCode;
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Deleting an OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
@@ -663,7 +663,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return null;
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Reading the Remote Proxy access state from the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -718,7 +718,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return customField;
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("An update of the Remote Proxy access state in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return customField;
@@ -767,7 +767,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (HttpRequestException httpRequestEx)
+                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
                 {
                     MessageBox.Show("Creating an Remote Proxy access state custom field in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;

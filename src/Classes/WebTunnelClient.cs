@@ -18,7 +18,7 @@ namespace NetFIELDRemoteProxy.Classes
         Process process;
         /// <summary>
         /// Set true only by Start after the process is launched, and cleared only by Stop. An exit
-        /// the process makes on its own does not clear it.
+        /// the process makes on its own does not clear it, and Stop then only releases it.
         /// </summary>
         public bool IsRunning { get; set; }
 
@@ -75,7 +75,12 @@ namespace NetFIELDRemoteProxy.Classes
         {
             if (IsRunning)
             {
-                process.Kill();
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                }
+                process.Dispose();
+                process = null;
                 IsRunning = false;
             }
         }
@@ -124,6 +129,7 @@ namespace NetFIELDRemoteProxy.Classes
                 {
                     process.Kill();
                 }
+                process?.Dispose();
             }
 
             _disposed = true;

@@ -2,6 +2,8 @@ using Microsoft.Win32;
 using NetFIELDRemoteProxy.Classes;
 using NetFIELDRemoteProxy.Models;
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using Xunit;
 
 namespace NetFIELDRemoteProxy.Tests
@@ -73,6 +75,20 @@ namespace NetFIELDRemoteProxy.Tests
 
             Assert.Equal(0, StoredValue("rememberPassword"));
             Assert.Equal("", RegistryHandler.DecryptPassword((string)StoredValue("password")));
+        }
+
+        [Fact]
+        public void CiphertextThatCannotBeDecryptedGivesNoPasswordAndStaysStored()
+        {
+            // Encrypted for another assembly version, whose name is the entropy.
+            string stored = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes("s3cret"), Encoding.ASCII.GetBytes("RemoteProxy, Version=0.0.0.1"), DataProtectionScope.CurrentUser));
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(keyName))
+            {
+                key.SetValue("password", stored);
+            }
+
+            Assert.Equal("", RegistryHandler.DecryptPassword(stored));
+            Assert.Equal(stored, StoredValue("password"));
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -66,6 +67,9 @@ namespace NetFIELDRemoteProxy.Tests
                         deviceSide.GetStream().Write(Encoding.ASCII.GetBytes("pong"), 0, 4);
                         Assert.Equal(4, client.GetStream().Read(buffer, 0, 4));
                         Assert.Equal("pong", Encoding.ASCII.GetString(buffer));
+                        // Closed before the device side, so the tunnel's end does not wait in
+                        // TIME_WAIT on the local port, which Mono lists as a listener.
+                        client.Close();
                     }
                 }
 
@@ -79,6 +83,21 @@ namespace NetFIELDRemoteProxy.Tests
                 Assert.True(tunnel.IsPortPortAvailable(localPort));
             }
             device.Stop();
+        }
+
+        [Fact]
+        public void StopAfterTheTunnelClientExitedOnItsOwn()
+        {
+            using (WebTunnelClient tunnel = new WebTunnelClient("", "user", "pass", 80, FreePort()))
+            {
+                // The stand-in cannot read an empty device URI and exits at once.
+                Assert.True(tunnel.Start());
+                Process process = (Process)typeof(WebTunnelClient).GetField("process", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tunnel);
+                Assert.True(process.WaitForExit(10000));
+
+                tunnel.Stop();
+                Assert.False(tunnel.IsRunning);
+            }
         }
 
         [Fact]
