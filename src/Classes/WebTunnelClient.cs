@@ -49,7 +49,7 @@ namespace NetFIELDRemoteProxy.Classes
         /// </summary>
         public bool Start()
         {
-            bool isPortAvailable = IsPortPortAvailable(_localPort);
+            bool isPortAvailable = IsPortAvailable(_localPort);
 
             if (isPortAvailable)
             {
@@ -89,7 +89,7 @@ namespace NetFIELDRemoteProxy.Classes
         /// Only active TCP listeners are checked. A port bound but not listening, or used by UDP,
         /// counts as available.
         /// </summary>
-        public bool IsPortPortAvailable(ushort port) 
+        public bool IsPortAvailable(ushort port) 
         { 
             bool isAvailable = true; 
             IPEndPoint[] tcpEndpoints =   IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners(); 

@@ -76,11 +76,11 @@ namespace NetFIELDRemoteProxy.Tests
                 tunnel.Stop();
                 Assert.False(tunnel.IsRunning);
                 Stopwatch stopwatch = Stopwatch.StartNew();
-                while (!tunnel.IsPortPortAvailable(localPort) && stopwatch.ElapsedMilliseconds < 10000)
+                while (!tunnel.IsPortAvailable(localPort) && stopwatch.ElapsedMilliseconds < 10000)
                 {
                     Thread.Sleep(100);
                 }
-                Assert.True(tunnel.IsPortPortAvailable(localPort));
+                Assert.True(tunnel.IsPortAvailable(localPort));
             }
             device.Stop();
         }
