@@ -384,7 +384,7 @@ namespace NetFIELDRemoteProxy
                 // The tunnels are stopped after IsLoggedIn is cleared, so StopAllProxyConnections
                 // also disables the proxy button.
                 await StopAllProxyConnections();
-                CleanUpShardServiceResources();
+                CleanUpSharedServiceResources();
                 CleanUpOpenVpnResources();
                 EnableUIComponents(false);
             }
@@ -466,7 +466,7 @@ namespace NetFIELDRemoteProxy
             {
                 case LoadDevices.OrganizationSelectionChanged:
                     {
-                        CleanUpShardServiceResources();
+                        CleanUpSharedServiceResources();
                         CleanUpOpenVpnResources();
                         DeviceList = await UpdateDeviceList(SelectedOrganizationId);
                         // DeviceList is a plain List, so the grid is refreshed and rebound to pick
@@ -477,7 +477,7 @@ namespace NetFIELDRemoteProxy
                     }
                 case LoadDevices.DeviceListRefresh:
                     {
-                        CleanUpShardServiceResources();
+                        CleanUpSharedServiceResources();
                         CleanUpOpenVpnResources();
                         DeviceList = await UpdateDeviceList(SelectedOrganizationId);
                         dataGridViewDevices.Items.Refresh();
@@ -529,7 +529,7 @@ namespace NetFIELDRemoteProxy
                 }
                 else
                 {
-                    CleanUpShardServiceResources();
+                    CleanUpSharedServiceResources();
                     CleanUpOpenVpnResources();
                 }
             }
@@ -1107,14 +1107,14 @@ namespace NetFIELDRemoteProxy
             }
             else
             {
-                CleanUpShardServiceResources();
+                CleanUpSharedServiceResources();
             }
         }
         /// <summary>
         /// Clears the in-memory service list of the selected device. Services stay empty until the
         /// device list is reloaded from the cloud.
         /// </summary>
-        private void CleanUpShardServiceResources()
+        private void CleanUpSharedServiceResources()
         {
             EnableAddServiceControlItems(false);
             EnableEditServiceControlItems(false);
