@@ -35,30 +35,30 @@ namespace NetFIELDRemoteProxy.Classes
             }
             if(netFieldUser.OpenVPNConfigPath.Length > 0)
             {
-                string tmp = $"{paramRemote} 127.0.0.1 {device.OpenVPNClient.LocalPort}{Environment.NewLine}";
-                tmp += $"{paramCipher} {device.RemoteCredentials.OpenVPNServer.Cipher}{Environment.NewLine}";
-                tmp += $"{paramProtocol} {device.OpenVPNClient.Protocol}{Environment.NewLine}";
-                tmp += $"{paramDisablePasswordCache}{Environment.NewLine}";
-                tmp += $"{paramDevice} {device.OpenVPNClient.Device}{Environment.NewLine}";
-                tmp += $"{paramInterface} {device.RemoteCredentials.OpenVPNServer.IfConfig.ClientIP} {device.RemoteCredentials.OpenVPNServer.IfConfig.ServerIP}{Environment.NewLine}";
+                string config = $"{paramRemote} 127.0.0.1 {device.OpenVPNClient.LocalPort}{Environment.NewLine}";
+                config += $"{paramCipher} {device.RemoteCredentials.OpenVPNServer.Cipher}{Environment.NewLine}";
+                config += $"{paramProtocol} {device.OpenVPNClient.Protocol}{Environment.NewLine}";
+                config += $"{paramDisablePasswordCache}{Environment.NewLine}";
+                config += $"{paramDevice} {device.OpenVPNClient.Device}{Environment.NewLine}";
+                config += $"{paramInterface} {device.RemoteCredentials.OpenVPNServer.IfConfig.ClientIP} {device.RemoteCredentials.OpenVPNServer.IfConfig.ServerIP}{Environment.NewLine}";
                 // Backslashes are doubled because OpenVPN reads them as escapes; C:\vpn with key k
                 // gives secret C:\\vpn\\k.
-                tmp += $"{paramSecretPath} {netFieldUser.OpenVPNConfigPath.Replace("\\", "\\\\")}\\\\{netFieldUser.OpenVPNKeyFile}{Environment.NewLine}";
+                config += $"{paramSecretPath} {netFieldUser.OpenVPNConfigPath.Replace("\\", "\\\\")}\\\\{netFieldUser.OpenVPNKeyFile}{Environment.NewLine}";
                 // One route line per entry; an empty Routes list writes none.
                 foreach (Route route in device.OpenVPNClient.Routes)
                 {
-                    tmp += $"{paramRoute} {route.Network} {route.Mask} {route.Gateway}{Environment.NewLine}";
+                    config += $"{paramRoute} {route.Network} {route.Mask} {route.Gateway}{Environment.NewLine}";
                 }
                 
                 //create OpenVPN config file
-                if (WriteConfigFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNConfigFile, tmp))
+                if (WriteConfigFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNConfigFile, config))
                 {
                     //create secret file
-                    if(WriteKeyFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNKeyFile, EncodeDeviceKey(device.RemoteCredentials.OpenVPNServer.Secret)))
+                    if(WriteKeyFile(netFieldUser.OpenVPNConfigPath, netFieldUser.OpenVPNKeyFile, DecodeDeviceKey(device.RemoteCredentials.OpenVPNServer.Secret)))
                     {
                         // Ok is set only when both files were written; a failed key write leaves
                         // the config file on disk.
-                        resultMessage.resultCode = Models.ResultCode.Ok;
+                        resultMessage.resultCode = ResultCode.Ok;
                     }
                 }
                 return resultMessage;
@@ -72,10 +72,10 @@ namespace NetFIELDRemoteProxy.Classes
         /// The secret arrives as Base64 and is written as its UTF-8 text; invalid Base64 throws
         /// FormatException to the caller.
         /// </summary>
-        private static string EncodeDeviceKey(string keyBase64 )
+        private static string DecodeDeviceKey(string keyBase64 )
         {
-            byte[] newBytes = Convert.FromBase64String(keyBase64);
-            return Encoding.UTF8.GetString(newBytes);
+            byte[] keyBytes = Convert.FromBase64String(keyBase64);
+            return Encoding.UTF8.GetString(keyBytes);
         }
 
         private static bool WriteConfigFile(string path, string file, string config)
