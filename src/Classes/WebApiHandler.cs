@@ -47,29 +47,29 @@ namespace NetFIELDRemoteProxy.Classes
         {
             using (var restClient = new HttpClient())
             {
-                Models.AuthRequestModel authRequestModelObj = new Models.AuthRequestModel(); ;
+                Models.AuthRequestModel authRequestModel = new Models.AuthRequestModel();
 
                 if (netFieldUser != null)
                 {
-                    authRequestModelObj.Email = netFieldUser.UserName;
-                    authRequestModelObj.Password = netFieldUser.UserPassword;
+                    authRequestModel.Email = netFieldUser.UserName;
+                    authRequestModel.Password = netFieldUser.UserPassword;
                     this.apiPrefix = netFieldUser.ApiPrefix;
                     // Left false, so the session lasts only as long as the refresh timer keeps
                     // renewing it.
-                    authRequestModelObj.StayLoggedIn = false;
+                    authRequestModel.StayLoggedIn = false;
                 }
                 else
                 {
                     // Email and password stay null here and are left out by
                     // NullValueHandling.Ignore. A password sign-in likewise sends no grant type or
                     // refresh token.
-                    authRequestModelObj.GrantType = "refreshToken";
-                    authRequestModelObj.RefreshToken = this.authResponseModel.RefreshToken;
+                    authRequestModel.GrantType = "refreshToken";
+                    authRequestModel.RefreshToken = this.authResponseModel.RefreshToken;
                 }
 
                 restClient.BaseAddress = new Uri("https://" + apiPrefix);
                 var requestMessage = new HttpRequestMessage(HttpMethod.Post, "/v1/auth");
-                var jsonToSend = JsonConvert.SerializeObject(authRequestModelObj, Formatting.Indented, new JsonSerializerSettings
+                var jsonToSend = JsonConvert.SerializeObject(authRequestModel, Formatting.Indented, new JsonSerializerSettings
                 {
                     NullValueHandling = NullValueHandling.Ignore
                 });
@@ -85,11 +85,11 @@ namespace NetFIELDRemoteProxy.Classes
                     if (response.IsSuccessStatusCode)
                     {
                         var responseContentRaw = await response.Content.ReadAsStringAsync();
-                        JObject m = JObject.Parse(responseContentRaw);
+                        JObject responseContent = JObject.Parse(responseContentRaw);
                         // Both tokens are replaced together. The timer below reads "exp" from this
                         // new access token, so this assignment must come first.
-                        this.authResponseModel.AccessToken = (string)m["accessToken"];
-                        this.authResponseModel.RefreshToken = (string)m["refreshToken"];
+                        this.authResponseModel.AccessToken = (string)responseContent["accessToken"];
+                        this.authResponseModel.RefreshToken = (string)responseContent["refreshToken"];
                         
                         StartRefreshTokenTimer();
 
@@ -300,8 +300,6 @@ namespace NetFIELDRemoteProxy.Classes
 
                 try
                 {
-                    // jsonMsg is not sent. The content below serializes the same object again.
-                    var jsonMsg = JsonConvert.SerializeObject(deviceUpdate, settings);
                     requestMessage.Content = new StringContent(JsonConvert.SerializeObject(deviceUpdate, settings), System.Text.Encoding.UTF8, "application/json");
                     var response = await restClient.SendAsync(requestMessage);
 
@@ -481,9 +479,7 @@ namespace NetFIELDRemoteProxy.Classes
             {
                 restClient.BaseAddress = new Uri("https://" + apiPrefix);
 
-                // Uses the literal field name. It must stay equal to customFieldOpenVpnClient,
-                // which the get and create calls use.
-                var request = new HttpRequestMessage(HttpMethod.Put, "/v1/devices/" + device.Id + "/custom-fields/OpenVPNClient");
+                var request = new HttpRequestMessage(HttpMethod.Put, "/v1/devices/" + device.Id + "/custom-fields/" + WebApiHandler.customFieldOpenVpnClient);
 
                 request.Headers.Add("authorization", this.authResponseModel.AccessToken);
 
@@ -587,7 +583,7 @@ namespace NetFIELDRemoteProxy.Classes
             using (var restClient = new HttpClient())
             {
                 restClient.BaseAddress = new Uri("https://" + apiPrefix);
-                var request = new HttpRequestMessage(HttpMethod.Delete, "/v1/devices/" + deviceId + "/custom-fields/OpenVPNClient");
+                var request = new HttpRequestMessage(HttpMethod.Delete, "/v1/devices/" + deviceId + "/custom-fields/" + WebApiHandler.customFieldOpenVpnClient);
 
                 request.Headers.Add("authorization", this.authResponseModel.AccessToken);
 
@@ -782,8 +778,7 @@ namespace NetFIELDRemoteProxy.Classes
         private void StartRefreshTokenTimer()
         {
             long dateNowInSeconds = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            long expirationTimestampInSeconds = 0;
-            expirationTimestampInSeconds = Convert.ToInt64(GetClaimFromToken("exp"));
+            long expirationTimestampInSeconds = Convert.ToInt64(GetClaimFromToken("exp"));
 
             this.refreshTokenTimer = new System.Timers.Timer((expirationTimestampInSeconds - dateNowInSeconds - 60) * 1000);
             this.refreshTokenTimer.Elapsed += OnRefreshTokenTimer;
@@ -812,17 +807,17 @@ namespace NetFIELDRemoteProxy.Classes
         /// Returns the first claim of that type, or null if none. The token is only decoded here;
         /// its signature is not checked. A null or malformed access token throws.
         /// </summary>
-        private string GetClaimFromToken(string claim)
+        private string GetClaimFromToken(string claimType)
         {
             var handler = new JwtSecurityTokenHandler();
         
             var jwtSecurityToken = handler.ReadJwtToken(this.authResponseModel.AccessToken);
             var claims = jwtSecurityToken.Claims;
 
-            foreach (var claimValue in claims)
+            foreach (var claim in claims)
             {
-                if (claimValue.Type.Equals(claim))
-                    return claimValue.Value;
+                if (claim.Type.Equals(claimType))
+                    return claim.Value;
             } 
             
             return null;
