@@ -234,11 +234,10 @@ namespace NetFIELDRemoteProxy
                         if (localPort > 0)
                         {
                             WebTunnelClient webTunnelClient = new WebTunnelClient(SelectedDevice.RemoteCredentials.Url.ToString(), SelectedDevice.RemoteCredentials.Username.ToString(), SelectedDevice.RemoteCredentials.Password, edgePort, localPort);
-                            var wc = webTunnelClient.Start();
 
                             // A tunnel that fails to start is reported and left out of the list.
                             // The remaining services still connect.
-                            if (wc)
+                            if (webTunnelClient.Start())
                             {
                                 webTunnelClients.Add(webTunnelClient);
                             }
@@ -1003,12 +1002,12 @@ namespace NetFIELDRemoteProxy
         {
             ResultMessage resultMessage = new ResultMessage();
 
-            int tmpIndex = 0;
+            int serviceIndex = 0;
             foreach (RemoteService remoteService in SelectedDevice.RemoteSettings.Services)
             {
                 if (remoteService.LocalPort == service.LocalPort)
                 {
-                    if (selectedIndex != tmpIndex || selectedIndex == -1)
+                    if (selectedIndex != serviceIndex || selectedIndex == -1)
                     {
                         resultMessage.resultCode = ResultCode.Error;
                         resultMessage.message = string.Format("The local port {0} is already in use", service.LocalPort);
@@ -1017,14 +1016,14 @@ namespace NetFIELDRemoteProxy
                 }
                 if (remoteService.EdgePort == service.EdgePort)
                 {
-                    if (selectedIndex != tmpIndex || selectedIndex == -1)
+                    if (selectedIndex != serviceIndex || selectedIndex == -1)
                     {
                         resultMessage.resultCode = ResultCode.Error;
                         resultMessage.message = string.Format("The remote port {0} is already in use", service.EdgePort);
                         return resultMessage;
                     }
                 }
-                tmpIndex += 1;
+                serviceIndex += 1;
             }
             resultMessage.resultCode = ResultCode.Ok;
             return resultMessage;
