@@ -97,7 +97,7 @@ namespace NetFIELDRemoteProxy.Classes
                     }
 
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("The authentication to netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
@@ -163,7 +163,7 @@ namespace NetFIELDRemoteProxy.Classes
                     }
 
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the organization list from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return userOrganisations;
@@ -218,7 +218,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the device list from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return netFieldDevices;
@@ -264,7 +264,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading of the device id " + deviceId + " from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return device;
@@ -313,7 +313,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Update of the shared service list in the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -358,7 +358,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the remote access credentials from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return remoteCredentials;
@@ -403,7 +403,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the remote state of device " + deviceId + " from the netFIELD Cloud currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return remoteState;
@@ -458,7 +458,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return null;
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the OpenVPN client configuration from the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -516,7 +516,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return customField;
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("An update of the OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return customField;
@@ -566,7 +566,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Creating an OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -605,7 +605,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return response.IsSuccessStatusCode;
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Deleting an OpenVPN client configuration in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return false;
@@ -659,7 +659,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return null;
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Reading the Remote Proxy access state from the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -714,7 +714,7 @@ namespace NetFIELDRemoteProxy.Classes
                         return customField;
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("An update of the Remote Proxy access state in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return customField;
@@ -763,7 +763,7 @@ namespace NetFIELDRemoteProxy.Classes
                         throw new HttpRequestException();
                     }
                 }
-                catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException)
+                catch (Exception ex) when (IsCloudRequestFailure(ex))
                 {
                     MessageBox.Show("Creating an Remote Proxy access state custom field in the netFIELD Cloud is currently not possible.", "netFIELD Cloud connection failed", MessageBoxButton.OK, MessageBoxImage.Error);
                     return null;
@@ -801,6 +801,16 @@ namespace NetFIELDRemoteProxy.Classes
             {
                 MessageBox.Show("Something went wrong.", "Re-Authentication", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        /// <summary>
+        /// The failures every API call reports in its message box: transport errors and error
+        /// statuses (HttpRequestException), time-outs (TaskCanceledException) and malformed
+        /// answers (JsonException).
+        /// </summary>
+        private static bool IsCloudRequestFailure(Exception ex)
+        {
+            return ex is HttpRequestException || ex is TaskCanceledException || ex is JsonException;
         }
 
         /// <summary>
